@@ -18,7 +18,7 @@ public class JobTests : IDisposable
     {
         var tfm = new DirectoryInfo(AppContext.BaseDirectory);
         string root = tfm.Parent.Parent.Parent.Parent.FullName;
-        return Path.Combine(root, rig == "probe" ? "001_part" : "002_part", "bin", tfm.Parent.Name, tfm.Name);
+        return Path.Combine(root, rig == "probe" ? "ft245-probe" : "usb-io-bridge", "bin", tfm.Parent.Name, tfm.Name);
     }
 
     Child Start(string rig, params string[] args) => rig == "probe"
