@@ -20,7 +20,7 @@ using System.Threading;
 ///     {"level":"warn","msg":"..."}
 ///     {"level":"error","msg":"..."}
 ///
-///   stdin: optional. When a line containing "STOP" is received, the program
+///   stdin: optional. When a line reading "STOP" is received, the program
 ///   closes the device and exits cleanly. EOF on stdin is treated as "keep
 ///   running".
 /// </summary>
@@ -72,7 +72,7 @@ class Program
         thr.Start();
 
         byte lastByte = 0xFF;
-        bool haveLast = true;
+        bool firstEmit = true;
         int consecutiveFailures = 0;
         int recoveryAttempts = 0;
         const int RecoveryThresholdFailures = 10;
@@ -110,7 +110,7 @@ class Program
                         handle = newHandle;
                         LogInfo("device reopened");
                         consecutiveFailures = 0;
-                        haveLast = true;
+                        firstEmit = true;
                     }
                     else
                     {
@@ -131,19 +131,19 @@ class Program
             {
                 consecutiveFailures = 0;
                 recoveryAttempts = 0;
-                // haveLast is true before the first read and after each reopen, so the first
+                // firstEmit is true before the first read and after each reopen, so the first
                 // successful read always emits a line even when the byte equals lastByte;
                 // emitAlways bypasses the change test entirely.
-                if (haveLast || pin != lastByte || emitAlways)
+                if (firstEmit || pin != lastByte || emitAlways)
                 {
-                    // Milliseconds since the Unix epoch, for example 1.5 s after it gives 1500.
+                    // Milliseconds since the Unix epoch.
                     long tsMs = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
                     Console.WriteLine("{\"j1\":" + pin + ",\"j2\":0,\"ts\":" + tsMs + "}");
                     // Each event is flushed at once so a reader on a pipe sees it without waiting
                     // for the buffer to fill.
                     Console.Out.Flush();
                     lastByte = pin;
-                    haveLast = false;
+                    firstEmit = false;
                 }
             }
 
