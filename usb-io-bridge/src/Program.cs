@@ -78,12 +78,12 @@ class Program
 
         LogInfo("opened deviceCount=" + deviceCount + " intervalMs=" + interval);
 
-        Thread stdin = new Thread(WatchStdin);
+        Thread stdinWatcher = new Thread(WatchStdin);
         // A background thread so a ReadLine that is still blocked does not keep the process alive
         // after Main returns.
-        stdin.IsBackground = true;
-        stdin.Name = "stdin-watch";
-        stdin.Start();
+        stdinWatcher.IsBackground = true;
+        stdinWatcher.Name = "stdin-watch";
+        stdinWatcher.Start();
 
         ioCtl.ST_CTL_OUTPUT[] output = new ioCtl.ST_CTL_OUTPUT[2];
         ioCtl.ST_CTL_INPUT input = new ioCtl.ST_CTL_INPUT();
@@ -134,23 +134,23 @@ class Program
                     }
                     Thread.Sleep(500);
 
-                    int retry = 0;
+                    int reopenDeviceCount = 0;
                     try
                     {
-                        retry = dev.openDevice();
+                        reopenDeviceCount = dev.openDevice();
                     }
                     catch (Exception e)
                     {
                         LogError("reopen exception: " + e.Message);
                     }
 
-                    if (retry > 0)
+                    if (reopenDeviceCount > 0)
                     {
-                        LogInfo("device reopened, count=" + retry);
+                        LogInfo("device reopened, count=" + reopenDeviceCount);
                     }
                     else
                     {
-                        LogError("reopen failed, count=" + retry);
+                        LogError("reopen failed, count=" + reopenDeviceCount);
                     }
 
                     // Reset so another 10 failures are needed before the next reopen. firstEmit
